@@ -19,6 +19,16 @@ namespace ExcelFlow
         public string Description { get; set; }
     }
 
+    /// <summary>
+    /// What CopySheets copies for: Store before each run, so a run can be rejected; Backup before a whole
+    /// workflow, so the workflow can be rejected.
+    /// </summary>
+    public static class CopyOperation
+    {
+        public const string Store = "Store";
+        public const string Backup = "Backup";
+    }
+
     public class VBAService
     {
         #region const

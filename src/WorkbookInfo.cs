@@ -19,4 +19,15 @@ namespace ExcelFlow
             return $"WorkbookName: {WorkbookName}\n{sheetsStr}";
         }
     }
+
+    public class SheetInfo
+    {
+        public string SheetName { get; set; }
+        public List<string> Headers { get; set; } = new List<string>();
+
+        public override string ToString()
+        {
+            return $"SheetName: {SheetName}, Headers: {string.Join(", ", Headers)}";
+        }
+    }
 }

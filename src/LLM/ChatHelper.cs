@@ -10,6 +10,15 @@ namespace ExcelFlow.LLM
     public class ChatHelper
     {
         /// <summary>
+        /// Roles of the messages sent to the API, and of those only shown in the chat (SYSTEM_TO_UI_ROLE,
+        /// the status lines). The assistant's messages are both shown and sent back as its turns.
+        /// </summary>
+        public static readonly string SYSTEM_TO_API_ROLE = "system";
+        public static readonly string USER_TO_API_ROLE = "user";
+        public static readonly string ASSISTANT_TO_UI_ROLE = "assistant";
+        public static readonly string SYSTEM_TO_UI_ROLE = "status";
+
+        /// <summary>
         /// 欢迎内容
         /// </summary>
         public static readonly string WELCOME_MESSAGE = @"您好，我是 ExcelFlow 智能助手，可以帮助您生成 Excel VBA 代码或回答相关问题。您可以向我提出需求，例如：
@@ -36,6 +45,11 @@ namespace ExcelFlow.LLM
         public static readonly string SYSTEM_PROMPT = $@"你是一个高级的、精通Excel VBA代码的生成器，需要按照用户的Excel使用需求，生成相应的Excel VBA代码。{VBA_RULES}
 以下是用户的Excel使用需求：{{user_requirement}}
 ";
+
+        /// <summary>
+        /// Separates the workbook structure from the user's request in the first prompt.
+        /// </summary>
+        public static readonly string USER_PROMPT_DELIMITTER = "以上是当前打开的Excel结构。";
 
         // 更精简的版本，需要时使用
         public static readonly string VBA_RULES_SIMPLE = @"代码是一个简易的Excel VBA示例，需展示主要的、可运行的核心功能，而不是一个庞杂的系统。";
@@ -77,6 +91,10 @@ namespace ExcelFlow.LLM
 以下是当前步骤的目标程序的代码。";
 
         public static readonly string AUTO_EXECUTE_REFERENCE_CODE = @"你可以参考以前的代码，主要参考当前的工作流程代码，但不要直接复制所有，以下是代码：";
+
+        public static readonly string AUTO_EXECUTE_ACTION_DATA_MAPPINGS = @"这个任务需要读取工作簿中的数据：请先按上面的数据映射以data_request请求所需的列，收到数据后再生成代码。";
+
+        public static readonly string AUTO_EXECUTE_ACTION_NO_DATA_MAPPINGS = @"这个任务不需要额外的数据：请直接生成code类型的响应。";
 
         public static readonly string AUTO_EXECUTE_CURRENT_WORKBOOKS = @"当前打开的所有工作簿名称是：";
 

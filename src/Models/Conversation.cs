@@ -1,0 +1,9 @@
+using System.Collections.ObjectModel;
+
+namespace ExcelFlow.Models
+{
+    public class Conversation
+    {
+        public ObservableCollection<Message> Messages { get; set; }
+    }
+}
