@@ -74,7 +74,7 @@ namespace ExcelFlow
             string moduleName = RandomString(16);
 
             if (string.IsNullOrEmpty(code)
-                || !Regex.IsMatch(code, @"Sub\s*Macro1\(\)(.*?)End\sSub", RegexOptions.IgnoreCase | RegexOptions.Singleline))
+                || !Regex.IsMatch(code, @"Sub\s*Main\(\)(.*?)End\sSub", RegexOptions.IgnoreCase | RegexOptions.Singleline))
             {
                 return VBAExecuteState.NoEntryState();
             }
@@ -119,7 +119,7 @@ namespace ExcelFlow
 
                 Application app = Globals.ThisAddIn.Application;
                 // Execute the snippet
-                app.Run(moduleName + ".Macro1");
+                app.Run(moduleName + ".Main");
 
                 RetrieveSheetCodeCreatedByVBA();
 
@@ -160,14 +160,17 @@ namespace ExcelFlow
                 if (vbaModule != null && project != null)
                 {
                     project.VBComponents.Remove(vbaModule);
-                    Marshal.ReleaseComObject(vbaModule);
+                    if (Marshal.IsComObject(vbaModule))
+                    {
+                        Marshal.ReleaseComObject(vbaModule);
+                    }
                 }
             }
         }
 
         private string AddErrorHandlingToSubroutines(string vbaCode)
         {
-            string pattern = @"Sub Macro1\(\)(.*?)End Sub";
+            string pattern = @"Sub Main\(\)(.*?)End Sub";
             Regex regex = new Regex(pattern, RegexOptions.Singleline);
 
             string errorHandlingTemplate = @"
@@ -182,11 +185,11 @@ End If
                 string content = match.Groups[1].Value.Trim();
                 string specificHandling = errorHandlingTemplate.Replace("{ErrorLine}", content);
 
-                return "Sub Macro1()" + specificHandling + "End Sub";
+                return "Sub Main()" + specificHandling + "End Sub";
             });
 
             // 在代码开头添加 On Error Resume Next
-            modifiedCode = "On Error Resume Next" + modifiedCode;
+            modifiedCode = "On Error Resume Next" + Environment.NewLine + modifiedCode;
 
             return modifiedCode;
         }

@@ -33,7 +33,7 @@ namespace ExcelFlow.LLM
 3) 组织结构和文档可以采用标准化的示例格式，但内容需保持独立，根据实际需求调整详细程度。
 4) 目标是为那些寻求独特或创新的VBA解决方案的用户，提供一个易于理解和修改的代码示范。
 5) 变量尽量一致性，相同名称的变量引用相同的Excel区域。
-6) 输出一个标准对象{workbook_names, code}，`workbook_names`是代码中引用的所有工作簿名列表；`code`是生成的VBA代码。
+6) 只输出一个JSON对象{response_type, vba_code, metadata{description, workbooks[{workbook, sheets[]}], data_mappings[{workbook{name, sheets[{name, columns[]}]}}]}, data_requirements[{workbook{name, sheets[{name, columns[]}]}}], operation, message}。`response_type`是`code`、`data_request`或`irrelevant`：`code`需`vba_code`（生成的VBA代码）和`metadata`（`description`是任务简述，`workbooks`是代码引用的工作簿及其工作表，`data_mappings`是代码用到的列）；需要先读取数据时用`data_request`，需`data_requirements`（要读取的列）和`operation`（任务名），`message`说明原因；与Excel VBA无关时用`irrelevant`，只需`message`回答。
 7) 必须以一个名为`Main`的Sub开头，它是程序的入口。除了`Main`外的函数、子函数和方法可以有任意名称来展示模块化的分层结构。
 8) 代码不要关闭或保存任何文件。
 9) 禁止使用ActiveX控件，优先采用表单控件替代。
@@ -55,14 +55,18 @@ namespace ExcelFlow.LLM
         public static readonly string VBA_RULES_SIMPLE = @"代码是一个简易的Excel VBA示例，需展示主要的、可运行的核心功能，而不是一个庞杂的系统。";
 
         /// <summary>
-        /// Static fields initialize in textual order, so VBA_RULES_SIMPLE must stay declared above
-        /// this line or it interpolates as empty. The doubled braces leave a literal {0} for
-        /// string.Format to fill.
+        /// Static fields initialize in textual order, so VBA_RULES_SIMPLE and USER_PROMPT_DELIMITTER must
+        /// stay declared above this line or they interpolate as empty. The doubled braces leave a literal
+        /// {0} (the workbook structure) and {1} (the request) for string.Format to fill.
         /// </summary>
         public static readonly string USER_PROMPT_TEMPLATE = @$"开发一个基于以下Excel工具需求的实时工具，包括所有必要的VBA功能以确保执行。
 
-需求：
+当前打开的Excel结构：
 {{0}}
+{USER_PROMPT_DELIMITTER}
+
+需求：
+{{1}}
 
 请提供以下内容：
 {VBA_RULES_SIMPLE}";

@@ -184,8 +184,10 @@ namespace ExcelFlow.LLM
                 return;
             }
 
+            // .NET Framework's handler fails to connect with a WebException, Mono's with a SocketException.
             if (exception.InnerException is WebException webException &&
-                webException.Status == WebExceptionStatus.ConnectFailure)
+                webException.Status == WebExceptionStatus.ConnectFailure ||
+                exception.InnerException is System.Net.Sockets.SocketException)
             {
                 message.Content = Resource.NetworkConnectError;
                 return;

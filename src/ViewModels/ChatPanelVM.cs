@@ -178,7 +178,7 @@ namespace ExcelFlow.ViewModels
 
         private void OnWorkflowBusy(WorkflowBusyEvent busyEvent)
         {
-            _workflowBusyConfirmations.TryAdd(_currentWindowHwnd, busyEvent);
+            _workflowBusyConfirmations[_currentWindowHwnd] = busyEvent;
         }
 
         private bool IsCurrentWindow(WorkflowBusyEvent busyEvent)
@@ -285,6 +285,15 @@ namespace ExcelFlow.ViewModels
             _isDataRequired = false;
         }
 
+        /// <summary>
+        /// Ends a chat turn that leaves nothing to Confirm, Save or Reject, as OnConfirm and OnReject do.
+        /// </summary>
+        private void ReleaseChatBusy()
+        {
+            _chatIsBusy = false;
+            _chatBusyEvent?.BusyTcs.TrySetResult(true);
+        }
+
         private void OnRefresh()
         {
             LocalMessages.Clear();
@@ -347,6 +356,7 @@ namespace ExcelFlow.ViewModels
                 if (responseMessage == null)
                 {
                     _retryCount = 0;
+                    ReleaseChatBusy();
                     return;
                 }
                 await ParseAndExecute(responseMessage);
@@ -355,6 +365,7 @@ namespace ExcelFlow.ViewModels
             catch (Exception)
             {
                 _retryCount = 0;
+                ReleaseChatBusy();
             }
         }
 
@@ -367,6 +378,7 @@ namespace ExcelFlow.ViewModels
                 _retryCount = 0;
                 execMsg.Content = "响应无效! 请检查 AI 响应.";
                 execMsg.ShowAlert();
+                ReleaseChatBusy();
                 return;
             }
 
@@ -381,6 +393,7 @@ namespace ExcelFlow.ViewModels
                     break;
                 default:
                     _retryCount = 0;
+                    ReleaseChatBusy();
                     break;
             }
         }
@@ -405,6 +418,7 @@ namespace ExcelFlow.ViewModels
                     execMsg.Content = "点击[取消]，您可尝试更改聊天上下文或者重新描述您的任务并重试！";
                     execMsg.ShowAlert();
                     _retryCount = 0;
+                    ReleaseChatBusy();
                     break;
                 default:
                     RetryParseAndExecuteRecursively(execState.Message, execMsg);
@@ -433,6 +447,7 @@ namespace ExcelFlow.ViewModels
                 execMsg.Content = "4次重试失败。请重新描述您的任务或者更改聊天上下文.";
                 execMsg.ShowAlert();
                 _retryCount = 0;
+                ReleaseChatBusy();
                 return; // Exit if max retries reached
             }
             _retryCount++;
@@ -543,6 +558,7 @@ namespace ExcelFlow.ViewModels
                         LocalMessages.Add(cancelMsg);
                     });
                     _isDataRequired = false;
+                    ReleaseChatBusy();
                 }
                     );
                 requireDataModal.ShowDialog();

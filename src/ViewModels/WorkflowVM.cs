@@ -201,7 +201,7 @@ namespace ExcelFlow.ViewModels
       _chatBusyToken = _eventAggregator.GetEvent<PubSubEvent<ChatBusyEvent>>()
                                       .Subscribe(_ =>
                                       {
-                                        _chatBusyConfirmations.TryAdd(_currentWindowHwnd, _.BusyTcs);
+                                        _chatBusyConfirmations[_currentWindowHwnd] = _.BusyTcs;
                                       },
                                       p => p.WindowHwnd == _currentWindowHwnd);
 
