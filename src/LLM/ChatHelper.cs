@@ -72,35 +72,53 @@ namespace ExcelFlow.LLM
 {VBA_RULES_SIMPLE}";
 
         /// <summary>
-        /// Same as above: {0} stays literal for string.Format, and VBA_RULES_SIMPLE must be
-        /// initialized first.
+        /// Same as above: {0} to {3} (the background, the reference code, the open workbooks and the
+        /// action) stay literal for string.Format, and VBA_RULES_SIMPLE must be initialized first.
         /// </summary>
         public static readonly string AUTO_EXECUTE_PROMPT_TEMPLATE = @$"作为Excel开发者，你的任务是将此任务拆分为程序能够执行的自动化操作步骤。
 
-自动化Excel VBA提示：
 {{0}}
+
+自动化Excel VBA提示：
+{{1}}
+
+{{2}}
+
+{{3}}
 
 请提供以下自动化Excel VBA操作步骤，以便程序自动执行：
 {VBA_RULES_SIMPLE}";
 
         /// <summary>
         /// Background text for the first step. The next constant is for later steps that build on
-        /// earlier code.
+        /// earlier code: {0} is what the earlier steps did, {1} the current step's name.
         /// </summary>
         public static readonly string AUTO_EXECUTE_WORKFLOW_BACKGROUND_FIRST = @"我们正在开发一个Excel VBA工作流程（自动化操作步骤），
 以完成用户指定的Excel数据处理任务。以下是当前目标工作流程的代码。";
 
         public static readonly string AUTO_EXECUTE_WORKFLOW_BACKGROUND = @"我们正在开发一个Excel VBA工作流程（自动化操作步骤），
 以完成用户指定的Excel数据处理任务。这个工作流程是基于之前步骤的代码和数据修改的，
-以下是当前步骤的目标程序的代码。";
+之前的步骤：
+{0}
+以下是当前步骤（{1}）的目标程序的代码。";
 
-        public static readonly string AUTO_EXECUTE_REFERENCE_CODE = @"你可以参考以前的代码，主要参考当前的工作流程代码，但不要直接复制所有，以下是代码：";
+        /// <summary>
+        /// {0} is the taask's name, {1} its sheets, {2} its data mappings, {3} its saved code.
+        /// </summary>
+        public static readonly string AUTO_EXECUTE_REFERENCE_CODE = @"你可以参考以前的代码，主要参考当前的工作流程代码，但不要直接复制所有。
+任务名称：{0}
+相关工作表：
+{1}
+{2}
+以下是代码：
+{3}";
 
         public static readonly string AUTO_EXECUTE_ACTION_DATA_MAPPINGS = @"这个任务需要读取工作簿中的数据：请先按上面的数据映射以data_request请求所需的列，收到数据后再生成代码。";
 
         public static readonly string AUTO_EXECUTE_ACTION_NO_DATA_MAPPINGS = @"这个任务不需要额外的数据：请直接生成code类型的响应。";
 
-        public static readonly string AUTO_EXECUTE_CURRENT_WORKBOOKS = @"当前打开的所有工作簿名称是：";
+        public static readonly string AUTO_EXECUTE_CURRENT_WORKBOOKS = @"当前打开的所有工作簿名称是：
+{0}";
 
         //VBA代码通用检查要求
         public static readonly string VBA_SUB_MAIN_REQUIREMENT = @"生成的VBA代码无论表达任何意思代码里面必须要有一个名字为Main子过程（Sub Main），

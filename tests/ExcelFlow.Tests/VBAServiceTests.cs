@@ -72,5 +72,38 @@ namespace ExcelFlow.Tests
             Assert.Equal(new[] { "sales:xlSheetVisible" }, SheetNames(workbook));
             Assert.Equal(3.0, Sales(workbook).Cells[2, 2].Value2);
         }
+
+        [Fact]
+        public async Task RejectingAWorkflowRecoversTheBackedUpSheetsUnderTheirNames()
+        {
+            Workbook workbook = Host.Start();
+            var service = new VBAService(workbook);
+            service.BackupSheets();
+            await service.ExecuteAsync(MainCode);
+            service.DumpTempStoredSheets();
+            Sales(workbook).Cells[2, 2].Value2 = 10;
+
+            service.RestoreSheets();
+            service.RecoverSheets();
+
+            Assert.Equal(new[] { "sales:xlSheetVisible" }, SheetNames(workbook));
+            Assert.Equal(3.0, Sales(workbook).Cells[2, 2].Value2);
+        }
+
+        [Fact]
+        public async Task ConfirmingAWorkflowLeavesNoBackupBehind()
+        {
+            Workbook workbook = Host.Start();
+            var service = new VBAService(workbook);
+            service.BackupSheets();
+            await service.ExecuteAsync(MainCode);
+            service.DumpTempStoredSheets();
+            Sales(workbook).Cells[2, 2].Value2 = 10;
+
+            service.DumpBackupSheets();
+
+            Assert.Equal(new[] { "sales:xlSheetVisible" }, SheetNames(workbook));
+            Assert.Equal(10, Sales(workbook).Cells[2, 2].Value2);
+        }
     }
 }
