@@ -45,22 +45,12 @@ namespace ExcelFlow.Local
 
         public Task<int> AddWorkflowAsync(Workflow workflow)
         {
-            return Use(store =>
-            {
-                workflow.Id = ++store.LastId;
-                store.Workflows.Add(workflow);
-                return workflow.Id;
-            }, true);
+            return Add(workflow, store => store.Workflows);
         }
 
         public Task<int> AddTaaskAsync(Taask taask)
         {
-            return Use(store =>
-            {
-                taask.Id = ++store.LastId;
-                store.Taasks.Add(taask);
-                return taask.Id;
-            }, true);
+            return Add(taask, store => store.Taasks);
         }
 
         /// <summary>
@@ -93,6 +83,19 @@ namespace ExcelFlow.Local
                 store.Workflows.RemoveAll(workflow => entity is Workflow && workflow.Id == entity.Id);
                 store.Taasks.RemoveAll(taask => entity is Workflow ? taask.WorkflowId == entity.Id : taask.Id == entity.Id);
                 return true;
+            }, true);
+        }
+
+        /// <summary>
+        /// Gives the entity the next id, one sequence for workflows and taasks, and saves it.
+        /// </summary>
+        private Task<int> Add<T>(T entity, Func<Store, List<T>> entities) where T : WorkflowEntityBase
+        {
+            return Use(store =>
+            {
+                entity.Id = ++store.LastId;
+                entities(store).Add(entity);
+                return entity.Id;
             }, true);
         }
 

@@ -298,6 +298,7 @@ namespace ExcelFlow.ViewModels
         {
             LocalMessages.Clear();
             _remoteConversation.Clear();
+            _excelStructure = null;
             this.InitProperties();
         }
 

@@ -49,61 +49,70 @@ namespace ExcelFlow.Tests
         public async Task ConfirmDropsTheStoredCopiesAndKeepsTheResult()
         {
             Workbook workbook = Host.Start();
-            var service = new VBAService(workbook);
-            await service.ExecuteAsync(MainCode);
-            Sales(workbook).Cells[2, 2].Value2 = 10;
+            VBAService service = await RunAndChange(workbook, false);
 
             service.DumpTempStoredSheets();
 
-            Assert.Equal(new[] { "sales:xlSheetVisible" }, SheetNames(workbook));
-            Assert.Equal(10, Sales(workbook).Cells[2, 2].Value2);
+            AssertOnlySales(workbook, 10);
         }
 
         [Fact]
         public async Task RejectRestoresTheValuesFromBeforeTheRun()
         {
             Workbook workbook = Host.Start();
-            var service = new VBAService(workbook);
-            await service.ExecuteAsync(MainCode);
-            Sales(workbook).Cells[2, 2].Value2 = 10;
+            VBAService service = await RunAndChange(workbook, false);
 
             service.RestoreSheets();
 
-            Assert.Equal(new[] { "sales:xlSheetVisible" }, SheetNames(workbook));
-            Assert.Equal(3.0, Sales(workbook).Cells[2, 2].Value2);
+            AssertOnlySales(workbook, 3.0);
         }
 
         [Fact]
         public async Task RejectingAWorkflowRecoversTheBackedUpSheetsUnderTheirNames()
         {
             Workbook workbook = Host.Start();
-            var service = new VBAService(workbook);
-            service.BackupSheets();
-            await service.ExecuteAsync(MainCode);
-            service.DumpTempStoredSheets();
-            Sales(workbook).Cells[2, 2].Value2 = 10;
+            VBAService service = await RunAndChange(workbook, true);
 
             service.RestoreSheets();
             service.RecoverSheets();
 
-            Assert.Equal(new[] { "sales:xlSheetVisible" }, SheetNames(workbook));
-            Assert.Equal(3.0, Sales(workbook).Cells[2, 2].Value2);
+            AssertOnlySales(workbook, 3.0);
         }
 
         [Fact]
         public async Task ConfirmingAWorkflowLeavesNoBackupBehind()
         {
             Workbook workbook = Host.Start();
-            var service = new VBAService(workbook);
-            service.BackupSheets();
-            await service.ExecuteAsync(MainCode);
-            service.DumpTempStoredSheets();
-            Sales(workbook).Cells[2, 2].Value2 = 10;
+            VBAService service = await RunAndChange(workbook, true);
 
             service.DumpBackupSheets();
 
+            AssertOnlySales(workbook, 10);
+        }
+
+        /// <summary>
+        /// Runs the code as the chat does, or as a workflow's step after the backup, then changes B2 as the code would.
+        /// </summary>
+        private static async Task<VBAService> RunAndChange(Workbook workbook, bool inWorkflow)
+        {
+            var service = new VBAService(workbook);
+            if (inWorkflow)
+            {
+                service.BackupSheets();
+            }
+            await service.ExecuteAsync(MainCode);
+            if (inWorkflow)
+            {
+                service.DumpTempStoredSheets();
+            }
+            Sales(workbook).Cells[2, 2].Value2 = 10;
+            return service;
+        }
+
+        private static void AssertOnlySales(Workbook workbook, object b2)
+        {
             Assert.Equal(new[] { "sales:xlSheetVisible" }, SheetNames(workbook));
-            Assert.Equal(10, Sales(workbook).Cells[2, 2].Value2);
+            Assert.Equal(b2, Sales(workbook).Cells[2, 2].Value2);
         }
     }
 }
