@@ -86,8 +86,6 @@ namespace Microsoft.Office.Interop.Excel
             _application = application;
         }
 
-        public int Count => _workbooks.Count;
-
         /// <summary>A new workbook with one empty sheet, named as Excel names it.</summary>
         public Workbook Add()
         {
@@ -198,8 +196,6 @@ namespace Microsoft.Office.Interop.Excel
         {
             _workbook = workbook;
         }
-
-        public int Count => _sheets.Count;
 
         /// <summary>Enumerates a snapshot, so sheets may be added or deleted inside a foreach.</summary>
         public IEnumerator GetEnumerator() => _sheets.ToList().GetEnumerator();

@@ -11,7 +11,7 @@ namespace ExcelFlow.Tests
 {
     public class ClientTests
     {
-        private static async Task<Message> Send(string url, string reply = "", int status = 200)
+        private static async Task<Message> Send(string url)
         {
             Host.Start();
             Globals.ThisAddIn.ApiData = new ApiData { Url = url, Key = "k", Model = "m" };
@@ -35,8 +35,8 @@ namespace ExcelFlow.Tests
             Message answer = await Answer("```json\n" + text + "\n```");
             Assert.Equal(("你好", text), (answer.Content, answer.RealContent));
 
-            Assert.Equal(Resource.GenerateCodeFinished, (await Answer(ExcelFlowResponseParserTests.CodeReply)).Content);
-            Assert.Equal(StatusIcon.OK, (await Answer(ExcelFlowResponseParserTests.CodeReply)).Icon);
+            Message code = await Answer(ExcelFlowResponseParserTests.CodeReply);
+            Assert.Equal((Resource.GenerateCodeFinished, StatusIcon.OK), (code.Content, code.Icon));
 
             Message request = await Answer("{\"response_type\": \"data_request\", \"operation\": \"sum\", \"message\": \"需要数量\", "
                 + "\"data_requirements\": [{\"workbook\": {\"name\": \"sales.csv\", \"sheets\": [{\"name\": \"sales\", \"columns\": [\"Quantity\"]}]}}]}");

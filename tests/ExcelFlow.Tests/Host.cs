@@ -1,4 +1,3 @@
-using ExcelFlow.Local;
 using Microsoft.Office.Interop.Excel;
 using System.IO;
 using Xunit;
@@ -22,7 +21,7 @@ namespace ExcelFlow.Tests
             File.WriteAllText(Path.Combine(folder, name + ".csv"), csv);
 
             var excel = new Application();
-            new ThisAddIn(excel) { WorkflowService = new WorkflowService(Path.Combine(folder, "workflows.json")) };
+            new ThisAddIn(excel);
             return excel.Workbooks.Open(Path.Combine(folder, name + ".csv"));
         }
     }
