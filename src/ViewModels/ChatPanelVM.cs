@@ -379,6 +379,10 @@ namespace ExcelFlow.ViewModels
                 _retryCount = 0;
                 execMsg.Content = "响应无效! 请检查 AI 响应.";
                 execMsg.ShowAlert();
+                _viewDispatcher.Invoke(() =>
+                {
+                    LocalMessages.Add(execMsg);
+                });
                 ReleaseChatBusy();
                 return;
             }

@@ -424,6 +424,11 @@ namespace ExcelFlow.ViewModels
 
         var _isSuccess = await DoExecute(taask, _remoteConversation);
 
+        if (!_isSuccess)
+        {
+          ShowAutoExecuteErrorHint(taask);
+        }
+
         // Chi tiết trạng thái execute được đặt trong DoExecute
         return _isSuccess;
       }
