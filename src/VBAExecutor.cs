@@ -37,7 +37,7 @@ namespace ExcelFlow
         public List<string> VBACreateSheetsCode = new List<string>();
         private Workbook _workbook;
         private string _activeSheetName;
-        private string[] forbiddenStartKeywords = new string[] { "Sub ", "Function ", "Public ", "Private ", "Static ", "Dim ", "，", "'", "'''" };
+        private string[] forbiddenStartKeywords = new string[] { "Sub ", "Function ", "Public ", "Private ", "Static ", "Dim ", "，", "'", "'''", "End Sub", "End Function", "Case " };
         private readonly Regex underscoreRegex = new Regex(@"_\s*$");
         private const string CHARACTERS = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz";
         #endregion
@@ -168,28 +168,31 @@ namespace ExcelFlow
             }
         }
 
-        private string AddErrorHandlingToSubroutines(string vbaCode)
+        internal string AddErrorHandlingToSubroutines(string vbaCode)
         {
             string pattern = @"Sub Main\(\)(.*?)End Sub";
             Regex regex = new Regex(pattern, RegexOptions.Singleline);
 
             string errorHandlingTemplate = @"
+On Error Resume Next
+{Body}
 If Err.Number <> 0 Then
-    Debug.Print ""{ErrorCode}""
-    Debug.Print ""{ErrorDescription}""
-    Debug.Print ""{ErrorLine}""
+    ExcelFlowErrorInfo = ""{""""Code"""":"" & Err.Number & "",""""Description"""":"""""" & Replace(Replace(Err.Description, ""\"", ""\\""), """""""", ""\"""""") & """""",""""Line"""":"" & Erl & ""}""
 End If
 ";
             string modifiedCode = regex.Replace(vbaCode, match =>
             {
                 string content = match.Groups[1].Value.Trim();
-                string specificHandling = errorHandlingTemplate.Replace("{ErrorLine}", content);
+                string specificHandling = errorHandlingTemplate.Replace("{Body}", content);
 
                 return "Sub Main()" + specificHandling + "End Sub";
             });
 
-            // 在代码开头添加 On Error Resume Next
-            modifiedCode = "On Error Resume Next" + Environment.NewLine + modifiedCode;
+            // 在模块开头声明错误信息变量，在末尾添加 GetErrorInfo 返回它（无错误时为空）
+            modifiedCode = "Private ExcelFlowErrorInfo As String" + Environment.NewLine + modifiedCode + Environment.NewLine
+                + "Function GetErrorInfo() As String" + Environment.NewLine
+                + "    GetErrorInfo = ExcelFlowErrorInfo" + Environment.NewLine
+                + "End Function" + Environment.NewLine;
 
             return modifiedCode;
         }
@@ -225,7 +228,7 @@ End If
             return sb.ToString();
         }
 
-        private Tuple<Dictionary<int, string>, string> EnhanceVBACodeWithLabels(string vbaCode)
+        internal Tuple<Dictionary<int, string>, string> EnhanceVBACodeWithLabels(string vbaCode)
         {
             Dictionary<int, string> lineDictionary = new Dictionary<int, string>();
             StringBuilder enhancedCode = new StringBuilder();
@@ -244,8 +247,8 @@ End If
                 }
                 else
                 {
-                    // 应用 ErrLabel 并记录显示行号
-                    string displayedLineNumber = string.Format("Err_{0} Exit For\r\nOn Error Goto ExitPoint\r\n{1}", lineNumber, line);
+                    // 在行首加上 VBA 行号（Erl 报告它）并记录显示行号
+                    string displayedLineNumber = string.Format("{0} {1}", lineNumber, line);
                     lineDictionary.Add(lineNumber, trimmedLine); // 存储原始代码行，而非已修改行
                     enhancedCode.AppendLine(displayedLineNumber);
                     lineNumber++;

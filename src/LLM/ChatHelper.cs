@@ -138,7 +138,7 @@ namespace ExcelFlow.LLM
 
         public static readonly string VBA_CHECK_COMPILATION_REQUIREMENT = @"生成的VBA代码无论表达任何意思永远不包含任何编译语法错误";
 
-        public static readonly string VBA_CHECK_RUNTIME_ERROR_REQUIREMENT = @"生成的VBA代码无论表达任何意思永远不包含任何程序运行错误，类型错误，列类型不匹配错误";
+        public static readonly string VBA_CHECK_RUNTIME_ERROR_REQUIREMENT = @"生成的VBA代码无论表达任何意思永远不包含任何程序运行错误，类型错误，列类型不匹配错误。本次运行错误：{0}";
 
         public static readonly string VBA_FEEDBACK_GOOD = @"程序执行通过，最终成功完成，无任何编译语法错误、一般性语法克拉错误、运行时错误，和一致性格式错误";
 

@@ -1,5 +1,9 @@
 using Microsoft.Office.Interop.Excel;
+using Newtonsoft.Json;
+using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -43,6 +47,100 @@ namespace ExcelFlow.Tests
             Assert.Equal(expected, state.State);
             Assert.False(string.IsNullOrEmpty(state.Message));
             Assert.Equal(new[] { "sales:xlSheetVisible" }, SheetNames(workbook));
+        }
+
+        private const string LoopCode = @"Sub Main()
+    Dim i As Long
+    For i = 2 To 5
+        If Cells(i, 2).Value > 3 Then
+            Cells(i, 3).Value = ""big""
+        Else
+            Cells(i, 3).Value = ""small""
+        End If
+    Next i
+    Select Case Range(""B2"").Value
+        Case 3
+            Range(""D1"").Value = ""three""
+        Case Else
+            Range(""D1"").Value = ""other""
+    End Select
+    Call Helper
+End Sub
+
+Sub Helper()
+    Range(""G1"").Value = ""done""
+End Sub";
+
+        [Fact]
+        public void TheModuleCompilesAsVbaAndHandsTheRuntimeErrorToTheModel()
+        {
+            var service = new VBAService(Host.Start());
+            var (codeLines, numbered) = service.EnhanceVBACodeWithLabels(LoopCode);
+            string module = service.AddErrorHandlingToSubroutines(numbered);
+            string[] lines = module.Split('\n').Select(line => line.TrimEnd('\r')).ToArray();
+
+            // Outside procedures only declarations; no string spans lines; no number on Case or End lines.
+            bool inProcedure = false;
+            foreach (string line in lines)
+            {
+                if (Regex.IsMatch(line, @"^(Sub|Function) ")) inProcedure = true;
+                else if (!inProcedure) Assert.Matches(@"^(Private \w+ As String)?$", line);
+                if (Regex.IsMatch(line, @"^End (Sub|Function)$")) inProcedure = false;
+                Assert.True(line.Count(c => c == '"') % 2 == 0, line);
+                Assert.DoesNotMatch(@"^\d+\s+(Case|End Sub)", line);
+            }
+            Assert.False(inProcedure);
+
+            // Each statement of the code stands behind its number, which the line map gives back.
+            string[] statements = LoopCode.Split('\n').Select(line => line.Trim())
+                .Where(line => line.Length > 0 && !Regex.IsMatch(line, @"^(Sub|End Sub|Dim|Case)\b")).ToArray();
+            Assert.Equal(statements, codeLines.Values);
+            foreach (var entry in codeLines)
+            {
+                Assert.Contains(lines, line => Regex.IsMatch(line, $@"^{entry.Key}\s+{Regex.Escape(entry.Value)}$"));
+            }
+
+            foreach (Match goTo in Regex.Matches(module, @"\bGoTo\s+(\w+)", RegexOptions.IgnoreCase))
+            {
+                Assert.Contains(lines, line => line.StartsWith(goTo.Groups[1].Value + ":"));
+            }
+            Assert.Equal("On Error Resume Next", lines[Array.IndexOf(lines, "Sub Main()") + 1]);
+            Assert.Contains("Function GetErrorInfo() As String", lines);
+
+            // What the error block keeps, with Err and Erl filled in, is RuntimeError's JSON.
+            string assignment = lines.Single(line => line.Trim().StartsWith("ExcelFlowErrorInfo = "));
+            var values = new Dictionary<string, string> { ["Err.Number"] = "1004", ["Err.Description"] = @"No ""C:\data""", ["Erl"] = "21" };
+            var error = JsonConvert.DeserializeObject<RuntimeError>(Concatenate(assignment.Substring(assignment.IndexOf('=') + 1), values));
+            Assert.Equal((1004, @"No ""C:\data""", 21), (error.Code, error.Description, error.Line));
+
+            Assert.Contains("Line: 21", VBAExecuteState.RuntimeErrorState("Code: 1004, Line: 21").Message);
+        }
+
+        /// <summary>Evaluates the VBA that the error block uses: string literals, values, &amp; and Replace.</summary>
+        private static string Concatenate(string expression, Dictionary<string, string> values)
+        {
+            var tokens = new Queue<string>(Regex.Matches(expression, @"""(?:[^""]|"""")*""|Replace\(|[(),&]|[\w.]+").Cast<Match>().Select(m => m.Value));
+            string Term()
+            {
+                string token = tokens.Dequeue();
+                if (token.StartsWith("\"")) return token.Substring(1, token.Length - 2).Replace("\"\"", "\"");
+                if (token != "Replace(") return values[token];
+                string text = Expression(); tokens.Dequeue();
+                string find = Expression(); tokens.Dequeue();
+                string replacement = Expression(); tokens.Dequeue();
+                return text.Replace(find, replacement);
+            }
+            string Expression()
+            {
+                string result = Term();
+                while (tokens.Count > 0 && tokens.Peek() == "&")
+                {
+                    tokens.Dequeue();
+                    result += Term();
+                }
+                return result;
+            }
+            return Expression();
         }
 
         [Fact]
