@@ -170,8 +170,8 @@ namespace ExcelFlow
 
         internal string AddErrorHandlingToSubroutines(string vbaCode)
         {
-            string pattern = @"Sub Main\(\)(.*?)End Sub";
-            Regex regex = new Regex(pattern, RegexOptions.Singleline);
+            string pattern = @"Sub\s+Main\(\)(.*?)End\s+Sub";
+            Regex regex = new Regex(pattern, RegexOptions.Singleline | RegexOptions.IgnoreCase);
 
             string errorHandlingTemplate = @"
 On Error Resume Next
@@ -397,13 +397,13 @@ End If
 
         public void RestoreSheets()
         {
+            Application app = Globals.ThisAddIn.Application;
+            bool originalDisplayAlerts = app.DisplayAlerts;
             try
             {
-                Application app = Globals.ThisAddIn.Application;
                 _activeSheetName = ((Worksheet)_workbook.ActiveSheet).Name;
 
                 // 关闭显示警告
-                bool originalDisplayAlerts = app.DisplayAlerts;
                 app.DisplayAlerts = false;
 
                 foreach (Worksheet worksheet in _workbook.Worksheets)
@@ -431,9 +431,6 @@ End If
                         worksheet.Delete();
                     }
                 }
-
-                // 还原显示警告
-                app.DisplayAlerts = originalDisplayAlerts;
             }
             catch (Exception ex) 
             {
@@ -441,6 +438,8 @@ End If
             }
             finally 
             {
+                // 还原显示警告（出错时也还原）
+                app.DisplayAlerts = originalDisplayAlerts;
                 SheetCodeMap.Clear();
                 VBACreateSheetsCode.Clear();
                 ResetActiveSheet();
@@ -454,14 +453,13 @@ End If
                 return;
             }
 
+            Application app = Globals.ThisAddIn.Application;
+            bool originalDisplayAlerts = app.DisplayAlerts;
             try
             {
-                Application app = Globals.ThisAddIn.Application;
-
                 _activeSheetName = ((Worksheet)_workbook.ActiveSheet).Name;
 
                 // 关闭显示警告
-                bool originalDisplayAlerts = app.DisplayAlerts;
                 app.DisplayAlerts = false;
 
                 foreach (Worksheet worksheet in _workbook.Worksheets)
@@ -487,9 +485,6 @@ End If
                         worksheet.Name = SheetsBackup[worksheet.CodeName];
                     }
                 }
-
-                // 还原显示警告
-                app.DisplayAlerts = originalDisplayAlerts;
             }
             catch (Exception ex)
             {
@@ -497,6 +492,8 @@ End If
             }
             finally
             {
+                // 还原显示警告（出错时也还原）
+                app.DisplayAlerts = originalDisplayAlerts;
                 SheetsBackup.Clear();
                 ResetActiveSheet();
             }
@@ -508,13 +505,13 @@ End If
         /// </summary>
         public void DumpAllCopiedSheets(string operation)
         {
+            Application app = Globals.ThisAddIn.Application;
+            bool originalDisplayAlerts = app.DisplayAlerts;
             try
             {
-                Application app = Globals.ThisAddIn.Application;
                 _activeSheetName = ((Worksheet)_workbook.ActiveSheet).Name;
 
                 // 关闭显示警告
-                bool originalDisplayAlerts = app.DisplayAlerts;
                 app.DisplayAlerts = false;
 
                 foreach (Worksheet worksheet in _workbook.Worksheets)
@@ -528,9 +525,6 @@ End If
                         worksheet.Delete();
                     }
                 }
-
-                // 还原显示警告
-                app.DisplayAlerts = originalDisplayAlerts;
             }
             catch (Exception ex)
             {
@@ -538,6 +532,8 @@ End If
             }
             finally
             {
+                // 还原显示警告（出错时也还原）
+                app.DisplayAlerts = originalDisplayAlerts;
                 if (operation == CopyOperation.Store)
                 {
                     SheetCodeMap.Clear();

@@ -209,8 +209,9 @@ namespace ExcelFlow.LLM
         static void Validate(ExcelFlowResponse response)
         {
             // Rules: irrelevant needs Message. code needs VbaCode and Metadata. data_request needs
-            // a non-empty DataRequirements and Operation.
-            switch (response.ResponseType)
+            // a non-empty DataRequirements and Operation. No object at all (empty text, null) is an
+            // unknown type.
+            switch (response?.ResponseType)
             {
                 case ResponseType.Irrelevant:
                     if (string.IsNullOrEmpty(response.Message))
@@ -249,11 +250,11 @@ namespace ExcelFlow.LLM
 
         static void Validate(List<DataMapping> mappings)
         {
-            // Every mapping needs a workbook name, and every listed sheet needs at least one
-            // column.
+            // Every mapping needs a workbook name and a sheets list, and every listed sheet needs
+            // at least one column.
             foreach (var mapping in mappings)
             {
-                if (string.IsNullOrEmpty(mapping.Workbook?.WorkbookName))
+                if (string.IsNullOrEmpty(mapping.Workbook?.WorkbookName) || mapping.Workbook.Sheets == null)
                 {
                     throw new JsonException("Invalid data mapping workbook");
                 }

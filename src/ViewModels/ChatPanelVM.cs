@@ -133,10 +133,10 @@ namespace ExcelFlow.ViewModels
 
             _currentWindowHwnd = Globals.ThisAddIn.Application.Hwnd.ToString();
             Conversation = new Conversation();
-            this.InitProperties();
 
             _vbaService = new VBAService(Globals.ThisAddIn.Application.ActiveWorkbook);
             LocalMessages = new ObservableCollection<Models.Message>();
+            this.InitProperties();
             FilterOutRoleSystemMessages = CollectionViewSource.GetDefaultView(LocalMessages);
             // Filter: Exclude messages whose Role is "system"
             FilterOutRoleSystemMessages.Filter = item => ((Models.Message)item).Role != ChatHelper.SYSTEM_TO_API_ROLE;
@@ -335,10 +335,13 @@ namespace ExcelFlow.ViewModels
             {
                 await Client.Send(_remoteConversation, assistantMsg);
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                var errorMsg = new Models.Message(ChatHelper.SYSTEM_TO_UI_ROLE, Resource.RequestFailed + e.Message);
+                errorMsg.ShowAlert();
                 _viewDispatcher.Invoke(() =>
                 {
+                    LocalMessages.Add(errorMsg);
                     return LocalMessages.Remove(assistantMsg);
                 });
                 return null;
@@ -363,8 +366,11 @@ namespace ExcelFlow.ViewModels
                 await ParseAndExecute(responseMessage);
 
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                var errorMsg = new Models.Message(ChatHelper.SYSTEM_TO_UI_ROLE, e.Message);
+                errorMsg.ShowAlert();
+                _viewDispatcher.Invoke(() => { LocalMessages.Add(errorMsg); });
                 _retryCount = 0;
                 ReleaseChatBusy();
             }
@@ -426,7 +432,7 @@ namespace ExcelFlow.ViewModels
                     ReleaseChatBusy();
                     break;
                 default:
-                    RetryParseAndExecuteRecursively(execState.Message, execMsg);
+                    await RetryParseAndExecuteRecursively(execState.Message, execMsg);
                     break;
 
             }
@@ -445,7 +451,7 @@ namespace ExcelFlow.ViewModels
             }
         }
 
-        private async void RetryParseAndExecuteRecursively(string errorMsg, Models.Message execMsg)
+        private async Task RetryParseAndExecuteRecursively(string errorMsg, Models.Message execMsg)
         {
             if (_retryCount >= MAX_RETRY)
             {

@@ -265,7 +265,9 @@ namespace ExcelFlow.ViewModels
 
     private async Task GetTaasks()
     {
-      if (SelectedWorkflow != null)
+      // Giữ workflow đang chọn: trong lúc chờ, Refresh hoặc lựa chọn mới có thể đổi SelectedWorkflow
+      var _workflow = SelectedWorkflow;
+      if (_workflow != null)
       {
         TaasksPanVisibility = UIConstants.DynamicKeys.Visibility.Visible;
         TaaskLoaderVisibility = UIConstants.DynamicKeys.Visibility.Visible;
@@ -273,9 +275,9 @@ namespace ExcelFlow.ViewModels
 
         await Task.Delay(50);
 
-        SelectedWorkflow.Taasks = await _workflowService.GetTaasksByWorkflowIdAsync(SelectedWorkflow.Id);
+        _workflow.Taasks = await _workflowService.GetTaasksByWorkflowIdAsync(_workflow.Id);
 
-        foreach (var taask in SelectedWorkflow.Taasks)
+        foreach (var taask in _workflow.Taasks)
         {
           taask.FormatRelevantSheets();
         }
@@ -455,6 +457,8 @@ namespace ExcelFlow.ViewModels
         if (_responseMessage == null)
         {
           // Fail
+          taask.ExecutionStatus = "AI request failed";
+          taask.ShowAlert();
           return false;
         }
 
@@ -844,6 +848,8 @@ namespace ExcelFlow.ViewModels
         if (!_isSuccess)
         {
           _vbaService.RestoreSheets(); // Backup dành cho khi lỗi trong quá trình thực thi workflow, KHÔNG backup trong thực thi từng taask đơn lẻ
+
+          _allTaasksAreSuccess = false;
 
           break;
         }

@@ -26,6 +26,7 @@ namespace ExcelFlow.Tests
         [InlineData("{\"response_type\": \"code\", \"vba_code\": \"Sub Main()\\nEnd Sub\"}")]
         [InlineData("{\"response_type\": \"code\", \"vba_code\": \"x\", \"metadata\": {\"data_mappings\": [{\"workbook\": {\"name\": \"a\", \"sheets\": [{\"name\": \"s\"}]}}]}}")]
         [InlineData("{\"response_type\": \"code\", \"vba_code\": \"x\", \"metadata\": {\"data_mappings\": [{\"workbook\": {\"sheets\": []}}]}}")]
+        [InlineData("{\"response_type\": \"code\", \"vba_code\": \"x\", \"metadata\": {\"data_mappings\": [{\"workbook\": {\"name\": \"a\"}}]}}")]
         [InlineData("{\"response_type\": \"data_request\", \"data_requirements\": [{}]}")]
         [InlineData("{\"response_type\": \"data_request\", \"operation\": \"sum\", \"data_requirements\": []}")]
         [InlineData("{\"response_type\": \"chart\", \"message\": \"x\"}")]

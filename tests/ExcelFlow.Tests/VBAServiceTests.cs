@@ -178,6 +178,18 @@ End Sub";
         }
 
         [Fact]
+        public async Task ARecoveryThatFailsStillTurnsExcelsAlertsBackOn()
+        {
+            Workbook workbook = Host.Start();
+            VBAService service = await RunAndChange(workbook, true);
+            Sales(workbook).Visible = XlSheetVisibility.xlSheetHidden;
+
+            Assert.Throws<InvalidOperationException>(() => service.RecoverSheets());
+
+            Assert.True(Globals.ThisAddIn.Application.DisplayAlerts);
+        }
+
+        [Fact]
         public async Task ConfirmingAWorkflowLeavesNoBackupBehind()
         {
             Workbook workbook = Host.Start();
