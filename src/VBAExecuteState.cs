@@ -52,7 +52,7 @@ namespace ExcelFlow
             return new VBAExecuteState { State = STATE.HasMsgBox, Message = ChatHelper.VBA_NO_MSGBOX_REQUIREMENT };
         }
 
-        public static VBAExecuteState ComplileErrorState()
+        public static VBAExecuteState CompileErrorState()
         {
             return new VBAExecuteState { State = STATE.CompileError, Message = ChatHelper.VBA_CHECK_COMPILATION_REQUIREMENT };
         }

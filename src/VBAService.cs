@@ -148,7 +148,7 @@ namespace ExcelFlow
             catch (COMException)
             {
                 RestoreSheets();
-                return VBAExecuteState.ComplileErrorState();
+                return VBAExecuteState.CompileErrorState();
             }
             catch (Exception e)
             {

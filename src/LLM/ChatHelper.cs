@@ -49,13 +49,13 @@ namespace ExcelFlow.LLM
         /// <summary>
         /// Separates the workbook structure from the user's request in the first prompt.
         /// </summary>
-        public static readonly string USER_PROMPT_DELIMITTER = "以上是当前打开的Excel结构。";
+        public static readonly string USER_PROMPT_DELIMITER = "以上是当前打开的Excel结构。";
 
         // 更精简的版本，需要时使用
         public static readonly string VBA_RULES_SIMPLE = @"代码是一个简易的Excel VBA示例，需展示主要的、可运行的核心功能，而不是一个庞杂的系统。";
 
         /// <summary>
-        /// Static fields initialize in textual order, so VBA_RULES_SIMPLE and USER_PROMPT_DELIMITTER must
+        /// Static fields initialize in textual order, so VBA_RULES_SIMPLE and USER_PROMPT_DELIMITER must
         /// stay declared above this line or they interpolate as empty. The doubled braces leave a literal
         /// {0} (the workbook structure) and {1} (the request) for string.Format to fill.
         /// </summary>
@@ -63,7 +63,7 @@ namespace ExcelFlow.LLM
 
 当前打开的Excel结构：
 {{0}}
-{USER_PROMPT_DELIMITTER}
+{USER_PROMPT_DELIMITER}
 
 需求：
 {{1}}

@@ -33,7 +33,7 @@ namespace ExcelFlow.ViewModels
         private List<Models.Message> _remoteConversation = new List<Models.Message>();
         private readonly string _currentWindowHwnd;
 
-        private bool _isRecievingFromLLM;
+        private bool _isReceivingFromLLM;
 
         private string _excelStructure;
 
@@ -60,7 +60,7 @@ namespace ExcelFlow.ViewModels
             {
                 if (_isSendButtonEnabled != value)
                 {
-                    _isSendButtonEnabled = value && !_isRecievingFromLLM;
+                    _isSendButtonEnabled = value && !_isReceivingFromLLM;
                     OnPropertyChanged(nameof(IsSendButtonEnabled));
                 }
             }
@@ -194,18 +194,18 @@ namespace ExcelFlow.ViewModels
         private async void OnSend()
         {
             IsSendButtonEnabled = false;
-            _isRecievingFromLLM = true;
+            _isReceivingFromLLM = true;
             IsRefreshButtonEnabled = false;
 
             await StartSendingMessage();
-            _isRecievingFromLLM = false;
+            _isReceivingFromLLM = false;
             OnUserMessageChanged();
             IsRefreshButtonEnabled = true;
         }
 
         private void OnUserMessageChanged()
         {
-            IsSendButtonEnabled = !string.IsNullOrEmpty(UserMessage) && UserMessage.Trim() != "" && !_isRecievingFromLLM;
+            IsSendButtonEnabled = !string.IsNullOrEmpty(UserMessage) && UserMessage.Trim() != "" && !_isReceivingFromLLM;
             CommandManager.InvalidateRequerySuggested();
         }
 
@@ -600,7 +600,7 @@ namespace ExcelFlow.ViewModels
 
             _remoteConversation.Add(new Models.Message(ChatHelper.USER_TO_API_ROLE, formattedTemplate));
             _excelStructure = openedExcelString;
-            UserMessage = UserMessage.Replace(ChatHelper.USER_PROMPT_DELIMITTER, "以上excel结构可能已经失效：");
+            UserMessage = UserMessage.Replace(ChatHelper.USER_PROMPT_DELIMITER, "以上excel结构可能已经失效：");
             LocalMessages.Add(new Models.Message(ChatHelper.USER_TO_API_ROLE, UserMessage));
             UserMessage = string.Empty;
         }

@@ -15,7 +15,7 @@ namespace ExcelFlow.Tests
 
             string prompt = string.Format(ChatHelper.USER_PROMPT_TEMPLATE, structure, "计算数量总和");
 
-            int structureAt = prompt.IndexOf(structure), delimiterAt = prompt.IndexOf(ChatHelper.USER_PROMPT_DELIMITTER);
+            int structureAt = prompt.IndexOf(structure), delimiterAt = prompt.IndexOf(ChatHelper.USER_PROMPT_DELIMITER);
             Assert.True(structureAt >= 0 && structureAt < delimiterAt && delimiterAt < prompt.IndexOf("计算数量总和"), prompt);
         }
 
