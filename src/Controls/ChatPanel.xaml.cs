@@ -15,14 +15,11 @@ namespace ExcelFlow.Controls
         public ChatPanel(IEventAggregator eventAggregator)
         {
             InitializeComponent();
-            DataContext = new ChatPanelVM(Dispatcher, eventAggregator);
-            var viewModel = DataContext as ChatPanelVM;
-            if (viewModel != null)
-            {
-                // The handler is attached before PublishOnloadEvent, so messages added in response
-                // to that event still auto-scroll.
-                viewModel.LocalMessages.CollectionChanged += CollectionChangedHandler;
-            }
+            var viewModel = new ChatPanelVM(Dispatcher, eventAggregator);
+            DataContext = viewModel;
+            // The handler is attached before PublishOnloadEvent, so messages added in response
+            // to that event still auto-scroll.
+            viewModel.LocalMessages.CollectionChanged += CollectionChangedHandler;
             viewModel.PublishOnloadEvent();
         }
 

@@ -14,8 +14,9 @@ namespace ExcelFlow.Controls
             InitializeComponent();
             // The load event is published here in the constructor, before WPF raises Loaded or
             // shows the panel.
-            DataContext = new WorkflowVM(this, Dispatcher, eventAggregator);
-            (DataContext as WorkflowVM).PublishOnloadEvent();
+            var viewModel = new WorkflowVM(this, Dispatcher, eventAggregator);
+            DataContext = viewModel;
+            viewModel.PublishOnloadEvent();
         }
     }
 }

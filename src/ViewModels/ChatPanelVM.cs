@@ -257,7 +257,7 @@ namespace ExcelFlow.ViewModels
             {
                 Name = taskName ?? "(empty taask)",
                 RelevantSheets = relevantSheets == null ? "" : string.Join(";", relevantSheets),
-                VbaCode = string.Join("\n", vbaCode),
+                VbaCode = vbaCode,
                 WorkflowId = _workflowId,
                 DataMappings = this._isDataRequired ? dataMappingsString : "",
             };
@@ -442,8 +442,7 @@ namespace ExcelFlow.ViewModels
         {
             try
             {
-                var response = ExcelFlowResponseParser.Parse(responseMessage?.RealContent);
-                return response;
+                return ExcelFlowResponseParser.Parse(responseMessage?.RealContent);
             }
             catch
             {

@@ -199,9 +199,9 @@ namespace ExcelFlow.ViewModels
                                               p => p.WindowHwnd == _currentWindowHwnd);
 
       _chatBusyToken = _eventAggregator.GetEvent<PubSubEvent<ChatBusyEvent>>()
-                                      .Subscribe(_ =>
+                                      .Subscribe(busyEvent =>
                                       {
-                                        _chatBusyConfirmations[_currentWindowHwnd] = _.BusyTcs;
+                                        _chatBusyConfirmations[_currentWindowHwnd] = busyEvent.BusyTcs;
                                       },
                                       p => p.WindowHwnd == _currentWindowHwnd);
 
@@ -503,8 +503,7 @@ namespace ExcelFlow.ViewModels
     {
       try
       {
-        var _response = ExcelFlowResponseParser.Parse(responseMessage?.RealContent);
-        return _response;
+        return ExcelFlowResponseParser.Parse(responseMessage?.RealContent);
       }
       catch
       {
@@ -602,7 +601,7 @@ namespace ExcelFlow.ViewModels
 
         _requireDataModalVM.ConfirmCommand = new RelayCommand(() =>
         {
-          remoteConversation.Add(new Message(RemoteConversationRole.USER, _requiredData.ToString()));
+          remoteConversation.Add(new Message(RemoteConversationRole.USER, _requiredData));
 
           taask.ExecutionStatus = "Applying AI decision";
           taask.ShowLoader();
@@ -626,16 +625,14 @@ namespace ExcelFlow.ViewModels
         _requireDataModal.ShowDialog();
       });
 
-      var _retryCompleted = await _retryTcs.Task;
-
-      return _retryCompleted;
+      return await _retryTcs.Task;
     }
 
     private async Task<Tuple<bool, bool>> onVBAExecuteAsync(ExcelFlowResponse response, Taask taask, List<Message> remoteConversation)
     {
       try
       {
-        await Task.WhenAll(ShowVBAEnabledAsync(taask));
+        await ShowVBAEnabledAsync(taask);
 
         taask.ExecutionStatus = "Executing VBA Code";
 
@@ -799,7 +796,7 @@ namespace ExcelFlow.ViewModels
 
       PrepareExecution();
 
-      if ((await OnExecute(taask)) == true)
+      if (await OnExecute(taask))
       {
         ConfirmPanelVisibility = UIConstants.DynamicKeys.Visibility.Visible;
       }
@@ -827,7 +824,7 @@ namespace ExcelFlow.ViewModels
 
       _vbaService.BackupSheets();
 
-      if ((await OnExecuteAllTaasks()) == true)
+      if (await OnExecuteAllTaasks())
       {
         ConfirmPanelVisibility = UIConstants.DynamicKeys.Visibility.Visible;
       }
