@@ -331,19 +331,19 @@ End If
 
         private List<string> GetSheetCodeNames(Workbook workbook)
         {
-            List<string> existingSheetNames = new List<string>();
+            List<string> existingSheetCodeNames = new List<string>();
             foreach (Worksheet worksheet in workbook.Worksheets)
             {
-                existingSheetNames.Add(worksheet.CodeName);
+                existingSheetCodeNames.Add(worksheet.CodeName);
             }
-            return existingSheetNames;
+            return existingSheetCodeNames;
         }
 
-        private Worksheet GetNewestSheetByComparingSheetCodeNames(Workbook workbook, List<string> previousSheetNames)
+        private Worksheet GetNewestSheetByComparingSheetCodeNames(Workbook workbook, List<string> previousSheetCodeNames)
         {
             foreach (Worksheet worksheet in workbook.Worksheets)
             {
-                if (!previousSheetNames.Contains(worksheet.CodeName))
+                if (!previousSheetCodeNames.Contains(worksheet.CodeName))
                 {
                     // 找到拷贝出来的工作表
                     return worksheet;

@@ -196,7 +196,7 @@ namespace ExcelFlow.LLM
             var pattern = @"<output>[\s\S]*?</output>";
             // Same lazy matching: each <output> block is returned separately.
             var matches = Regex.Matches(content, pattern, RegexOptions.Singleline);
-            List<string> vbaCodeList = new List<string>();
+            List<string> titleList = new List<string>();
 
             foreach (Match match in matches)
             {
@@ -204,10 +204,10 @@ namespace ExcelFlow.LLM
                     .Replace("<output>", "")
                     .Replace("</output>", "")
                     .Trim();
-                vbaCodeList.Add(result);
+                titleList.Add(result);
             }
-            if (vbaCodeList.Count > 0)
-                return vbaCodeList;
+            if (titleList.Count > 0)
+                return titleList;
 
             return null;
         }
@@ -223,7 +223,7 @@ namespace ExcelFlow.LLM
             var pattern = @"<relevant_sheets>[\s\S]*?</relevant_sheets>";
             // Same lazy matching for <relevant_sheets> blocks. Null again means none were found.
             var matches = Regex.Matches(content, pattern, RegexOptions.Singleline);
-            List<string> vbaCodeList = new List<string>();
+            List<string> relevantSheetsList = new List<string>();
 
             foreach (Match match in matches)
             {
@@ -231,10 +231,10 @@ namespace ExcelFlow.LLM
                     .Replace("<relevant_sheets>", "")
                     .Replace("</relevant_sheets>", "")
                     .Trim();
-                vbaCodeList.Add(result);
+                relevantSheetsList.Add(result);
             }
-            if (vbaCodeList.Count > 0)
-                return vbaCodeList;
+            if (relevantSheetsList.Count > 0)
+                return relevantSheetsList;
 
             return null;
         }
