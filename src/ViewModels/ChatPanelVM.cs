@@ -219,8 +219,7 @@ namespace ExcelFlow.ViewModels
             _vbaService.DumpTempStoredSheets();
             ShowChatBox();
             _remoteConversation.Add(new Models.Message(ChatHelper.USER_TO_API_ROLE, ChatHelper.VBA_FEEDBACK_GOOD));
-            _chatIsBusy = false;
-            _chatBusyEvent.BusyTcs?.TrySetResult(true);
+            ReleaseChatBusy();
             _isDataRequired = false;
         }
 
@@ -270,8 +269,7 @@ namespace ExcelFlow.ViewModels
             _remoteConversation.Add(new Models.Message(ChatHelper.USER_TO_API_ROLE, ChatHelper.VBA_FEEDBACK_GOOD));
             _eventAggregator.GetEvent<WorkflowUpdatedEvent>().Publish(new Payload { WindowHwnd = _currentWindowHwnd });
 
-            _chatIsBusy = false;
-            _chatBusyEvent.BusyTcs?.TrySetResult(true);
+            ReleaseChatBusy();
             _isDataRequired = false;
         }
 
@@ -280,13 +278,12 @@ namespace ExcelFlow.ViewModels
             _vbaService.RestoreSheets();
             ShowChatBox();
             _remoteConversation.Add(new Models.Message(ChatHelper.USER_TO_API_ROLE, ChatHelper.VBA_FEEDBACK_BAD));
-            _chatIsBusy = false;
-            _chatBusyEvent.BusyTcs?.TrySetResult(true);
+            ReleaseChatBusy();
             _isDataRequired = false;
         }
 
         /// <summary>
-        /// Ends a chat turn that leaves nothing to Confirm, Save or Reject, as OnConfirm and OnReject do.
+        /// Ends the chat turn: the chat is no longer busy, and a workflow waiting on it may run.
         /// </summary>
         private void ReleaseChatBusy()
         {
